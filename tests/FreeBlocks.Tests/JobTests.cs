@@ -131,8 +131,9 @@ public sealed class JobTests : IDisposable
             foreach (string keys in steps)
             {
                 string w = Windows("--sync")[0];
+                Assert.NotEqual("", w);
                 Sh("xdotool", new[] { "windowfocus", "--sync", w, "key" }.Concat(keys.Split(' ')).ToArray());
-                while (Windows().Contains(w)) Thread.Sleep(200);
+                for (int i = 0; i < 150 && Windows().Contains(w); i++) Thread.Sleep(200);
             }
             Assert.True(p.WaitForExit(60000));
             return p.ExitCode;
