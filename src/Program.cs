@@ -203,7 +203,7 @@ internal static class Program
         }
 
         // 3) Add/Remove Programs entry.
-        long kb = installed.Sum(p => Directory.Exists(Path.Combine(Root, p))
+        long kb = installed.Sum(p => InRoot(p) && Directory.Exists(Path.Combine(Root, p))
             ? new DirectoryInfo(Path.Combine(Root, p)).GetFiles("*", SearchOption.AllDirectories).Sum(x => x.Length)
             : 0L);
         using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Key))
@@ -250,9 +250,9 @@ internal static class Program
         foreach (string p in installed)
         {
             string t = Path.Combine(Root, p);
-            // Lines come from a file, so only plain, non-empty folder names are deleted; anything
-            // with a separator or drive colon could reach outside Root.
-            if (p.Length > 0 && p.IndexOfAny(new char[] { '\\', '/', ':' }) < 0 && Directory.Exists(t))
+            // Lines come from a file, so only plain, non-empty folder names directly in Root are
+            // deleted; a separator, a drive colon or a name such as ".." could reach outside Root.
+            if (p.Length > 0 && p.IndexOfAny(new char[] { '\\', '/', ':' }) < 0 && InRoot(p) && Directory.Exists(t))
                 try { Directory.Delete(t, true); } catch { }
         }
         try { File.Delete(Path.Combine(Root, "installed.lst")); } catch { }
@@ -292,6 +292,11 @@ internal static class Program
         string l = Path.Combine(Root, "installed.lst");
         return File.Exists(l) ? File.ReadAllLines(l).Select(x => x.Trim()).Where(x => x.Length > 0).ToList()
                               : new List<string>();
+    }
+    // True when list line p names a folder directly in Root; "." and ".." resolve to Root or above it.
+    private static bool InRoot(string p)
+    {
+        return Path.GetDirectoryName(Path.GetFullPath(Path.Combine(Root, p))) == Path.GetFullPath(Root);
     }
     private static void CopyTree(string from, string to)
     {

@@ -48,8 +48,10 @@ public sealed class JobTests : IDisposable
     public void SecondInstallMergesTheListAndRegistersNoLibraryTwice()
     {
         Run(App("first", "Chairs/chair.dwg", "Doors/door.dwg"), "--quiet");
+        File.AppendAllLines(List, new[] { ".." });
         Assert.Equal(0, Run(App("second", "Doors/door.dwg", "Lamps/lamp.dwg"), "--quiet"));
-        Assert.Equal(new[] { "Chairs", "Doors", "Lamps" }, File.ReadAllLines(List));
+        Assert.Equal(new[] { "Chairs", "Doors", "..", "Lamps" }, File.ReadAllLines(List));
+        Assert.Equal("3", Entry("EstimatedSize"));   // the ".." line counts nothing above the root
         foreach (string db in Cats) Assert.Equal(Registered("Chairs", "Doors", "Lamps"), Rows(db));
     }
 
@@ -74,8 +76,10 @@ public sealed class JobTests : IDisposable
         foreach (string db in Cats)
             Sh("sqlite3", db, "INSERT INTO names (type, livello, filename, archive_type, path, archive) VALUES (0, 1, 'Mine', 2, '/', '/home/Mine');" +
                               "INSERT INTO info VALUES (last_insert_rowid(), 1, 2, '', 1, 0, 'Mine', '')");
+        File.AppendAllLines(List, new[] { ".." });
 
         Assert.Equal(0, Run(Path.Combine(Root, "FreeBlocks-uninstall.exe"), "--uninstall --quiet"));
+        Assert.True(Directory.Exists(Path.Combine(work, "app")));   // the ".." line deletes nothing above the root
         foreach (string db in Cats) Assert.Equal("Mine|1|2|/|/home/Mine|2|Mine", Rows(db));
         Assert.False(Directory.Exists(Path.Combine(Root, "Chairs")) || Directory.Exists(Path.Combine(Root, "Doors")));
         Assert.False(File.Exists(List));
