@@ -252,8 +252,9 @@ internal static class Program
             string t = Path.Combine(Root, p);
             // Lines come from a file, so only plain, non-empty folder names directly in Root are
             // deleted; a separator, a drive colon or a name such as ".." could reach outside Root.
+            // A folder that can't be deleted fails the uninstall before the list and entry go.
             if (p.Length > 0 && p.IndexOfAny(new char[] { '\\', '/', ':' }) < 0 && InRoot(p) && Directory.Exists(t))
-                try { Directory.Delete(t, true); } catch { }
+                Directory.Delete(t, true);
         }
         try { File.Delete(Path.Combine(Root, "installed.lst")); } catch { }
         try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Key, false); } catch { }
