@@ -203,7 +203,7 @@ internal static class Program
         }
 
         // 3) Add/Remove Programs entry.
-        long kb = installed.Sum(p => InRoot(p) && Directory.Exists(Path.Combine(Root, p))
+        long bytes = installed.Sum(p => InRoot(p) && Directory.Exists(Path.Combine(Root, p))
             ? new DirectoryInfo(Path.Combine(Root, p)).GetFiles("*", SearchOption.AllDirectories).Sum(x => x.Length)
             : 0L);
         using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Key))
@@ -218,7 +218,7 @@ internal static class Program
             k.SetValue("QuietUninstallString", "\"" + unin + "\" --uninstall --quiet");
             k.SetValue("URLInfoAbout", "https://freeblocks.example/free-cad-tools#blocks");
             // In kilobytes, e.g. 5,242,880 bytes / 1024 = 5120.
-            k.SetValue("EstimatedSize", (int)(kb / 1024), RegistryValueKind.DWord);
+            k.SetValue("EstimatedSize", (int)(bytes / 1024), RegistryValueKind.DWord);
             k.SetValue("NoModify", 1, RegistryValueKind.DWord);
             k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
         }
