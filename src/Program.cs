@@ -106,7 +106,7 @@ internal static class Program
     private static List<string> Choose(string src, List<string> packs)
     {
         Form f = new Form();
-        f.Text = "progeCAD USA Free Block Libraries";
+        f.Text = Name;
         f.FormBorderStyle = FormBorderStyle.FixedDialog;
         f.MaximizeBox = false; f.MinimizeBox = false;
         f.StartPosition = FormStartPosition.CenterScreen;
